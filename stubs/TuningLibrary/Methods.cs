@@ -5,9 +5,14 @@ using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using TuningLibrary.BL.Entities.Portal;
 using TuningLibrary.BL.Entities.Product;
 using TuningLibrary.BL.Factories.ConnectionFactory;
+using TuningLibrary.BL.Factories.Tuning;
 
 namespace TuningLibrary.BL.Methods
 {
@@ -101,6 +106,58 @@ namespace TuningLibrary.BL.Methods
         public static bool IsDeviceAllowedForCustomerCode(int deviceCustomerCode, int customerCode)
         {
             return deviceCustomerCode == customerCode;
+        }
+
+        /// <summary>
+        /// The portal's record of the device, or null when it has none or cannot be reached. The
+        /// connection thread asks again and again, so its failures are not logged.
+        /// </summary>
+        public static DeviceDetails GetPortalDetails(string portalURL, string serialNo, string boardSerialNo, int hardwareReleaseTypeID, string apiKey, string authKey, bool isConnectionThread)
+        {
+            try
+            {
+                using (WebClient client = new WebClient())
+                {
+                    client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
+                    client.Headers.Add("apikey", apiKey);
+                    client.Headers.Add(HttpRequestHeader.Authorization, "Basic " + authKey);
+                    string query = JsonConvert.SerializeObject(new { serialNo, boardSerialNo, hardwareReleaseTypeID });
+                    return JsonConvert.DeserializeObject<DeviceDetails>(client.UploadString(new Uri(portalURL + "/softwarecontroller/getDeviceDetails"), "POST", query));
+                }
+            }
+            catch (Exception ex)
+            {
+                if (!isConnectionThread) TuningFactory.LogError("The device details could not be read from the portal. Error: " + ex.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The entries of an HTML directory listing: its folders as "/Name" when folders is true,
+        /// else its files as "Name". Null when the listing cannot be read.
+        /// </summary>
+        public static List<string> ListDirectoryFolders(string url, bool folders)
+        {
+            try
+            {
+                using (WebClient client = new WebClient())
+                {
+                    var names = new List<string>();
+                    foreach (Match link in Regex.Matches(client.DownloadString(url), "href=\"([^\"?]+)\"", RegexOptions.IgnoreCase))
+                    {
+                        string href = WebUtility.HtmlDecode(Uri.UnescapeDataString(link.Groups[1].Value));
+                        string name = href.TrimEnd('/').Split('/').Last();
+                        bool isFolder = href.EndsWith("/");
+                        if (name != "" && name != ".." && isFolder == folders) names.Add(isFolder ? "/" + name : name);
+                    }
+                    return names;
+                }
+            }
+            catch (Exception ex)
+            {
+                TuningFactory.LogError("The listing " + url + " could not be read. Error: " + ex.Message);
+                return null;
+            }
         }
     }
 }
