@@ -8,6 +8,9 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Newtonsoft.Json;
 using TuningLibrary.BL.Entities.Portal;
 using TuningLibrary.BL.Entities.Product;
@@ -130,6 +133,27 @@ namespace TuningLibrary.BL.Methods
                 if (!isConnectionThread) TuningFactory.LogError("The device details could not be read from the portal. Error: " + ex.Message);
                 return null;
             }
+        }
+
+        /// <summary>The picture of the device; the library has one placeholder for every release.</summary>
+        public static void SetDeviceImage(int customerCode, int hardwareReleaseID, Image image, int productReleaseID)
+        {
+            image.Source = Picture("Device.png");
+        }
+
+        public static ImageSource GetTunerImage(int customerCode)
+        {
+            return Picture("Tuner.png");
+        }
+
+        public static ImageSource GetTunerIcon(int customerCode)
+        {
+            return Picture("Tuner.png");
+        }
+
+        static ImageSource Picture(string name)
+        {
+            return BitmapFrame.Create(new Uri("pack://application:,,,/TuningLibrary;component/Resources/" + name));
         }
 
         /// <summary>
