@@ -10,10 +10,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ProgressBar = System.Windows.Controls.ProgressBar;
 using TuningLibrary.BL.Entities.Portal;
-using TuningLibrary.BL.Entities.Tuning;
-using TuningLibrary.BL.Enums.Tuning;
 using TuningLibrary.BL.Factories.ConnectionFactory;
-using TuningLibrary.BL.Factories.Portal;
 using TuningLibrary.BL.Factories.Tuning;
 using TuningLibrary.BL.Methods;
 namespace DeviceManager.WPF {
@@ -595,6 +592,36 @@ namespace DeviceManager.WPF {
             } catch(Exception ex) {
                 TuningFactory.LogError("Error occured processing real time thread data. Error: " + ex.ToString());
             }
+        }
+        /// <summary>
+        /// Sets every live value back to 0, as when no device is connected.
+        /// </summary>
+        public void ResetRealtimeValues() {
+            ApplicationDataViewModel.RPM = 0;
+            ApplicationDataViewModel.Speed = 0;
+            ApplicationDataViewModel.Map = 0;
+            ApplicationDataViewModel.ThrottleTPS = 0;
+            ApplicationDataViewModel.Lambda = 0;
+            ApplicationDataViewModel.WaterTemperature = 0;
+            ApplicationDataViewModel.AirTemperature = 0;
+            ApplicationDataViewModel.POT = 0;
+            ApplicationDataViewModel.Battery = 0;
+            ApplicationDataViewModel.Altitude = 0;
+            ApplicationDataViewModel.FuelPressure = 0;
+            ApplicationDataViewModel.DownSwitch = 0;
+            ApplicationDataViewModel.UpSwitch = 0;
+            ApplicationDataViewModel.PedalTPS = 0;
+            ApplicationDataViewModel.ErrorCode = 0;
+        }
+        /// <summary>
+        /// Shows the connection state ("connected", "disconnected" or "pending") in the status bar.
+        /// It is called from any thread, so the picture changes through the dispatcher.
+        /// </summary>
+        public void SetConnectionImage(string state) {
+            this.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                connectionImage.Source = new BitmapImage(new Uri("/DeviceManager.WPF;component/Resources/" + state + ".png", UriKind.Relative));
+            }));
         }
         public void LoadConnectedDeviceDetails(byte[] setupTableData) {
             try {

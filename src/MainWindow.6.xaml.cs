@@ -7,22 +7,20 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Infragistics.Windows;
 using TuningLibrary.BL.Entities.Command;
-using TuningLibrary.BL.Entities.Connection;
-using TuningLibrary.BL.Entities.Device;
-using TuningLibrary.BL.Entities.Firmware;
+using TuningLibrary.BL.Entities.Portal;
 using TuningLibrary.BL.Entities.Product;
 using TuningLibrary.BL.Factories.ConnectionFactory;
 using TuningLibrary.BL.Factories.Tuning;
 using TuningLibrary.BL.Methods;
 using System.Threading;
 using DeviceManager.WPF.ViewModel;
+using DeviceManager.WPF.Entities.ManufacturerDispatchGroup;
 using System.Configuration;
 using TuningLibrary.BL.SharedControls.Settings;
-using TuningLibrary.BL.Entities.DecodeString;
 using TuningLibrary.BL.Entities.ComboBoxBindItem;
 using TuningLibrary.BL.SharedControls.StartupMapsSelection;
+using TuningLibrary.BL.SharedControls.UploadDownload;
 using System.Net;
 
 namespace DeviceManager.WPF
@@ -64,6 +62,37 @@ namespace DeviceManager.WPF
 
         string useFirmwareFileName = "";
         string selectedStartupMapFile = "";
+
+        ConnectionFactory connectionFactory;
+
+        bool PauseDeviceConnectionThread;
+        bool BreakOutOfConnectionLoop;
+        bool ClosingApplication;
+        bool DeviceConnectionLive;
+        bool LoadCompleted;
+        bool isMapOpenedOffline;
+        bool activatorMapLoaded;
+        bool showOnlyDeviceInfo;
+        int PollCounter;
+
+        Thread ConnectionThread;
+        Thread UpdateThread;
+        Thread InternetThread;
+
+        Product ProductInfo;
+        Product newProductInfo;
+        DeviceDetails ConnectedDeviceDetails;
+        Member SessionMember;
+        ManufacturerDispatchGroupDeviceManagerDTO SessionManGroupData;
+        byte[] SetupTableData;
+
+        ApplicationViewModel ApplicationDataViewModel;
+        UploadDownload ConfirmUpDownDialog;
+        Controls.Login.Login loginWindow;
+        TuningLibrary.BL.SharedControls.Settings.Settings SettingsForm;
+        Window ConnectionForm;
+        Window dispatchWindow;
+        string LastOpenedFirmware;
         #endregion
 
         #region Public Functions
@@ -238,6 +267,26 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
                 TuningFactory.LogError("Error occured applying setup data to UI. Error: " + ex.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Empties the device fields that ProcessProductDetails and ProcessSetupTable fill, and shows
+        /// again every live-data panel that a limit table collapsed.
+        /// </summary>
+        public void ClearControlsToDefaults()
+        {
+            foreach (TextBox textBox in new[] { deviceSerialNumberTextBox, boardSerialNumberTextBox, hardwareReleaseTextBox, productReleaseTextBox, creditsTextBox, programRestrictionTextBox,
+                                                productNumberTextBox, programNumberTextBox, versionTextBox, brandCodeTextBox, deviceHardwareStatusTextBox, flashMemoryTextBox })
+            {
+                textBox.Text = "";
+            }
+            bootloaderLabel.Visibility = Visibility.Collapsed;
+
+            foreach (StackPanel panel in new[] { rpmDigitalPanel, speedDigitalPanel, mapDigitalPanel, throttleTPSDigitalPanel, lambdaDigitalPanel, waterTemperatureDigitalPanel, airTemperatureDigitalPanel,
+                                                 potDigitalPanel, batteryDigitalPanel, altitudeDigitalPanel, fuelPressureDigitalPanel, downSwitchDigitalPanel, upSwitchDigitalPanel, pedalTPSDigitalPanel, errorCodeDigitalPanel })
+            {
+                panel.Visibility = Visibility.Visible;
             }
         }
         #endregion
@@ -774,6 +823,40 @@ namespace DeviceManager.WPF
         public void StartCheckForUpdate()
         {
             CheckForUpdate(false);
+        }
+
+        /// <summary>
+        /// InternetThread's loop: asks the portal every few seconds; while it does not answer, the
+        /// status bar says so, and the note is cleared once it answers again.
+        /// </summary>
+        public void CheckInternetConnection()
+        {
+            const string noConnectionMessage = "No connection to the portal. Please check your internet connection.";
+            while (true)
+            {
+                bool portalAnswered;
+                try
+                {
+                    using (WebClient client = new WebClient())
+                    {
+                        client.DownloadString(ApplicationBranding.PortalURL);
+                    }
+                    portalAnswered = true;
+                }
+                catch (Exception ex)
+                {
+                    // An error page is an answer too.
+                    WebException webException = ex as WebException;
+                    portalAnswered = webException != null && webException.Response != null;
+                }
+
+                this.Dispatcher.Invoke(new Action(() =>
+                {
+                    if (!portalAnswered) statusLabel.Content = noConnectionMessage;
+                    else if (noConnectionMessage.Equals(statusLabel.Content)) statusLabel.Content = "";
+                }));
+                Thread.Sleep(5000);
+            }
         }
 
         #endregion

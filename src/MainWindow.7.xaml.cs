@@ -1,47 +1,30 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using DeviceManager.Delegates;
-using DeviceManager.GlobalDelegates;
-using DeviceManager.Classes;
-using TuningLibrary.BL.Addresses;
 using System.IO.Ports;
 using System.Net.NetworkInformation;
 using System.Windows.Media.Animation;
 using System.IO;
-using DeviceManager.WPF.ServiceAccess;
-using TuningLibrary.BL.Processors;
+using System.Threading;
+using TuningLibrary.BL.Entities.Command;
+using TuningLibrary.BL.Enum.Shared;
 using TuningLibrary.BL.Methods;
-using TuningLibrary.BL.Entities.Tuning;
-using TuningLibrary.BL.Entities.Setup;
 using TuningLibrary.BL.Factories.Tuning;
-using Infragistics.Themes;
 using TabItem = System.Windows.Controls.TabItem;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Security.Cryptography;
-using TuningLibrary.BL.Factories.Serial;
-using DeviceManager.Properties;
 using System.Diagnostics.Eventing;
 using TuningLibrary.BL.Entities.Product;
-using TuningLibrary.BL.Entities.DeviceCommand;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.VisualBasic;
 using System.Windows.Media;
 using TuningLibrary.BL.Entities.ComboBoxBindItem;
-using TuningLibrary.BL.Enums.Service;
-using DeviceManager.WPF.ExceptionHandling;
-using TuningLibrary.BL.Enums.Tuning;
-using TuningLibrary.BL.Entities.ByteIndex;
-using TuningLibrary.BL.Entities.DispatchGroup;
 using System.Windows.Controls;
-using DeviceManager.WPF.Forms;
-using Infragistics.Controls.Interactions;
-using WpfAnimatedGif;
-using TuningLibrary.BL.Entities.Researcher;
 
 namespace DeviceManager.WPF
 {
@@ -235,6 +218,50 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
                 TuningFactory.LogError("An error occured on form key press down. Error: " + ex.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Writes a firmware file to the connected device (F9, Shift+F9). The connection thread is
+        /// paused for the write and resumes after it; when the device restarts, the thread's
+        /// lost-connection path finds it again. A silent upload shows no message when it succeeds.
+        /// </summary>
+        public void manualStartDeviceFirmwareUpload(string fileName, bool silent)
+        {
+            try
+            {
+                PauseDeviceConnectionThread = true;
+                loadingPleaseWaitPanelText.Text = "Writing firmware, do not turn the power off...";
+                loadingPleaseWaitPanel.Visibility = Visibility.Visible;
+
+                BackgroundWorker worker = new BackgroundWorker();
+                worker.DoWork += (obj, e) =>
+                {
+                    Thread.Sleep(200);
+                    Command command = new Command(CommandType.FirmwareUpload, File.ReadAllBytes(fileName));
+                    byte[] response = connectionFactory.WriteToSerial(command, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
+                    e.Result = response != null && response.Length > 0 && response[0] == command.CommandData[0];
+                };
+                worker.RunWorkerCompleted += (obj, e) =>
+                {
+                    WorkerCompleted(obj, e);
+                    if (e.Error == null && (bool)e.Result)
+                    {
+                        if (!silent) MessageBox.Show(Application.Current.MainWindow, "The firmware was written to the device. The device restarts now.", "Firmware", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    }
+                    else
+                    {
+                        if (e.Error != null) TuningFactory.LogError("An error occured writing the firmware to the device. Error: " + e.Error.ToString());
+                        MessageBox.Show(Application.Current.MainWindow, "The firmware was not written to the device. Please try again.", "Firmware", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
+                    PauseDeviceConnectionThread = false;
+                };
+                worker.RunWorkerAsync();
+            }
+            catch (Exception ex)
+            {
+                PauseDeviceConnectionThread = false;
+                TuningFactory.LogError("An error occured starting the firmware upload. Error: " + ex.ToString());
             }
         }
 

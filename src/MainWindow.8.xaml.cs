@@ -260,6 +260,17 @@ namespace DeviceManager.WPF
             }
         }
 
+        /// <summary>
+        /// Builds the device page after a connection: keeps the product and the mode that
+        /// ContinueDeviceManagerOpen was given, and runs the connected-device flow with them.
+        /// </summary>
+        public void CreateHTMLWebPage(bool showOnlyDeviceInfo)
+        {
+            this.newProductInfo = this.ProductInfo;
+            this.showOnlyDeviceInfo = showOnlyDeviceInfo;
+            ConnectionFactory_DeviceConnected(ToolManager.States.ReadDeviceDetails, true);
+        }
+
         #endregion
 
     }

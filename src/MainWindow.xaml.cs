@@ -1,22 +1,12 @@
-using DeviceManager.WPF.Configuration;
-using DeviceManager.WPF.Entities;
 using DeviceManager.WPF.Entities.SetupTable;
-using DeviceManager.WPF.Entities.SharedClasses.DataTransferObject;
-using DeviceManager.WPF.Entities.SharedClasses.DataTransferObject.OutputClasses;
-using DeviceManager.WPF.Entities.SharedClasses.DataTransferObject.Pdf;
-using DeviceManager.WPF.Entities.SharedClasses.DataTransferObject.Postback;
 using DeviceManager.WPF.Methods;
 using DeviceManager.WPF.ViewModel;
 using TuningLibrary.BL.Entities.Branding;
 using TuningLibrary.BL.Entities.Command;
-using TuningLibrary.BL.Entities.Connection;
 using TuningLibrary.BL.Entities.Portal;
 using TuningLibrary.BL.Entities.Product;
 using TuningLibrary.BL.Enum.Shared;
-using TuningLibrary.BL.Factories.AlertFactory;
 using TuningLibrary.BL.Factories.ConnectionFactory;
-using TuningLibrary.BL.Factories.Portal;
-using TuningLibrary.BL.Factories.ProductFactory;
 using TuningLibrary.BL.Factories.Tuning;
 using TuningLibrary.BL.Methods;
 using TuningLibrary.BL.SharedControls.UploadDownload;
@@ -779,6 +769,76 @@ namespace DeviceManager.WPF
         PauseDeviceConnectionThread = false;
         TuningFactory.LogError("Error occured uploading the map to the device. Error: " + ex.ToString());
       }
+    }
+    /// <summary>
+    /// The upload/download dialog's clone: as DownloadConfirm, with a clone write.
+    /// </summary>
+    public void CloneDevice()
+    {
+      try
+      {
+        PauseDeviceConnectionThread = true;
+
+        this.Dispatcher.Invoke((Action)(() =>
+        {
+          statusLabel.Content = "Cloning...";
+          StartFlashWrite(CommandType.CloneWrite);
+        }));
+
+        SetConnectionImage("connected");
+        ConfirmUpDownDialog = null;
+      }
+      catch (Exception ex)
+      {
+        PauseDeviceConnectionThread = false;
+        TuningFactory.LogError("Error occured cloning the map to the device. Error: " + ex.ToString());
+      }
+    }
+
+    /// <summary>
+    /// Runs on the connection thread: the classification starts on the UI thread.
+    /// </summary>
+    public void StartDeviceClassification()
+    {
+      this.Dispatcher.Invoke((Action)DoDeviceClassification);
+    }
+
+    public void DoDeviceClassification()
+    {
+      try
+      {
+        PauseDeviceConnectionThread = true;
+        statusLabel.Content = "Classifying device...";
+        StartFlashWrite(CommandType.DeviceClassification);
+      }
+      catch (Exception ex)
+      {
+        PauseDeviceConnectionThread = false;
+        TuningFactory.LogError("Error occured classifying the device. Error: " + ex.ToString());
+      }
+    }
+
+    /// <summary>
+    /// Shows the wait panel and runs FlashWrite on a worker, reading the setup table from the device
+    /// first when none has been read yet.
+    /// </summary>
+    private void StartFlashWrite(CommandType cmdType)
+    {
+      loadingPleaseWaitPanel.Visibility = System.Windows.Visibility.Visible;
+
+      BackgroundWorker bw = new BackgroundWorker();
+      bw.DoWork += new DoWorkEventHandler(
+      delegate (object obj, DoWorkEventArgs e)
+      {
+        if (SetupTableData == null)
+        {
+          SetupTableData = connectionFactory.ReadSetupDataTable();
+        }
+        this.FlashWrite(cmdType);
+      });
+
+      bw.RunWorkerCompleted += WorkerCompleted;
+      bw.RunWorkerAsync();
     }
     public void FlashWrite(CommandType cmdType)
     {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DeviceManager.WPF
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace DeviceManager.WPF.Controls.ReleaseNotes
+{
+    public partial class ReleaseNotes : Window
+    {
+        public ReleaseNotes()
+        {
+            InitializeComponent();
+        }
+    }
+}
