@@ -19,7 +19,11 @@ using TuningLibrary.BL.Factories.Tuning;
 
 namespace TuningLibrary.BL.Methods
 {
-    /// <summary>Settings live in the program's exe config, under appSettings.</summary>
+    /// <summary>
+    /// Settings live in the program's exe config, under appSettings. They are read from one opened
+    /// copy of that config, which SaveSettings keeps current: ConfigurationManager.AppSettings is not
+    /// re-read after a save everywhere (under Mono it is not).
+    /// </summary>
     public static class ConfigurationMethods
     {
         static readonly Dictionary<string, string> Defaults = new Dictionary<string, string>
@@ -32,30 +36,48 @@ namespace TuningLibrary.BL.Methods
             { "Language", "English" }, { "MapPath", "" }, { "FirmwarePath", "" },
         };
 
+        static readonly object settingsLock = new object();
+        static Configuration settings;
+
         /// <summary>Adds each setting the program reads that the config lacks; the caller saves it.</summary>
         public static void CreateSharedSettings(Configuration config, int customerCode)
         {
-            foreach (var setting in Defaults.Where(d => config.AppSettings.Settings[d.Key] == null))
+            lock (settingsLock)
             {
-                config.AppSettings.Settings.Add(setting.Key, setting.Value);
+                settings = config;
+                foreach (var setting in Defaults.Where(d => config.AppSettings.Settings[d.Key] == null))
+                {
+                    config.AppSettings.Settings.Add(setting.Key, setting.Value);
+                }
             }
         }
 
         /// <summary>The saved text, or the type's default ("" for a string) when the key is missing.</summary>
         public static string RetrieveSettings(string key, TypeCode typeCode)
         {
-            string value = ConfigurationManager.AppSettings[key];
-            if (value != null) return value;
+            KeyValueConfigurationElement setting;
+            lock (settingsLock)
+            {
+                setting = Settings.AppSettings.Settings[key];
+            }
+            if (setting != null) return setting.Value;
             return typeCode == TypeCode.String ? "" : Convert.ToString(Convert.ChangeType(0, typeCode), CultureInfo.InvariantCulture);
         }
 
         public static void SaveSettings(string key, string value)
         {
-            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            if (config.AppSettings.Settings[key] == null) config.AppSettings.Settings.Add(key, value);
-            else config.AppSettings.Settings[key].Value = value;
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection(config.AppSettings.SectionInformation.Name);
+            lock (settingsLock)
+            {
+                if (Settings.AppSettings.Settings[key] == null) Settings.AppSettings.Settings.Add(key, value);
+                else Settings.AppSettings.Settings[key].Value = value;
+                Settings.Save(ConfigurationSaveMode.Modified);
+                ConfigurationManager.RefreshSection(Settings.AppSettings.SectionInformation.Name);
+            }
+        }
+
+        static Configuration Settings
+        {
+            get { return settings ?? (settings = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None)); }
         }
     }
 

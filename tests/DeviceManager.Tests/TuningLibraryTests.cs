@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -88,11 +89,13 @@ namespace DeviceManager.Tests
     public class SettingsTests
     {
         [Fact]
-        public void SavedValueIsReadBackAndMissingKeyGivesTypeDefault()
+        public void SavedValueIsReadBackAndKeptInTheExeConfigAndMissingKeyGivesTypeDefault()
         {
-            ConfigurationMethods.SaveSettings("MapPath", "/maps/saved");
+            string path = "/maps/" + Guid.NewGuid();
+            ConfigurationMethods.SaveSettings("MapPath", path);
 
-            Assert.Equal("/maps/saved", ConfigurationMethods.RetrieveSettings("MapPath", TypeCode.String));
+            Assert.Equal(path, ConfigurationMethods.RetrieveSettings("MapPath", TypeCode.String));
+            Assert.Equal(path, ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["MapPath"].Value);
             Assert.Equal("0", ConfigurationMethods.RetrieveSettings("NoSuchSetting", TypeCode.Int32));
             Assert.Equal("False", ConfigurationMethods.RetrieveSettings("NoSuchSetting", TypeCode.Boolean));
         }
