@@ -516,15 +516,13 @@ namespace DeviceManager.WPF
                 }
 
                 // The buffer is one byte longer than the setup table, and the table is copied in
-                // from index 1, so index 0 is free for the leading value set below. The marker at
-                // bytes.Length - 2 therefore overwrites the second-to-last table byte. For a
-                // 128-byte table, bytes has 129 entries, the table fills indices 1 to 128, and the
-                // marker lands at index 127, which is SetupTableData[126].
+                // from index 1, so index 0 is free for the leading value set below. The serialised
+                // marker goes on the last byte, as the map-file write puts it.
                 Byte[] bytes = new Byte[SetupTableData.Length + 1];
                 SetupTableData.CopyTo(bytes, 1);
 
                 //Set the serialised marker
-                bytes[bytes.Length - 2] = 60;
+                bytes[bytes.Length - 1] = 60;
 
                 //Force the serial to 251 to force the serialisation process
                 bytes[0] = 251;

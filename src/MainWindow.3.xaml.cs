@@ -62,6 +62,7 @@ namespace DeviceManager.WPF
                 {
                     Owner = this
                 };
+                dispatchWindow = con;
                 con.ShowDialog();
             }
         }
@@ -401,10 +402,7 @@ namespace DeviceManager.WPF
                     {
                         if (resultData.Success)
                         {
-                            // The portal's Message is passed in the slot where the other call
-                            // passes CalculatedBoardSerialNo. The device details are then reloaded
-                            // with that value.
-                            GetConnectedDeviceDetails(ProductInfo.CalculatedSerialNo, resultData.Message, ProductInfo.CalculatedHardwareReleaseID, false);
+                            GetConnectedDeviceDetails(ProductInfo.CalculatedSerialNo, ProductInfo.CalculatedBoardSerialNo, ProductInfo.CalculatedHardwareReleaseID, false);
                             SetScreenAccess();
                         }
                         else

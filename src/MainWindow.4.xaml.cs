@@ -261,13 +261,14 @@ namespace DeviceManager.WPF
                     else
                     {
                         System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "Invalid file selected file. Please try again.", "Invalid File", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        this.PauseDeviceConnectionThread = false;
                     }
 
                 }
                 else
                 {
-                    // Cancelling the dialog resumes the connection thread here. After an accepted
-                    // file, FlashMaphWrite resumes it when the write ends.
+                    // Cancelling the dialog resumes the connection thread here, as a rejected file
+                    // does. After an accepted file, FlashMaphWrite resumes it when the write ends.
                     this.PauseDeviceConnectionThread = false;
                 }
             }
@@ -312,6 +313,7 @@ namespace DeviceManager.WPF
                 {
                     // not a valid table
                     System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The map file is not compatible with the device manager! Please try another file.", "Not compatible", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    this.PauseDeviceConnectionThread = false;
                     return;
                 }
 

@@ -127,6 +127,9 @@ namespace DeviceManager.WPF {
         private void loginButton_Click(object sender, RoutedEventArgs e) {
             DoLogin();    
         }
+        private void menuReconnect_Click(object sender, RoutedEventArgs e) {
+            ReconnectDevice();
+        }
         private void menuExit_Click(object sender, RoutedEventArgs e) {
             Close();
         }

@@ -540,12 +540,11 @@ namespace DeviceManager.WPF
 
                 bool memoryWarning = Convert.ToBoolean(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("MemoryWarningAccepted", TypeCode.Boolean));
                 var ram = new Microsoft.VisualBasic.Devices.ComputerInfo();
-                // Bytes are converted to megabytes from currently available memory, not installed
-                // memory. For example, 2,147,483,648 free bytes gives 2048, which still triggers
-                // the warning because the test is <=.
-                ulong physicalMemory = ram.AvailablePhysicalMemory / 1024 / 1024;
+                // Bytes of installed memory are converted to megabytes. For example, 2,147,483,648
+                // bytes gives 2048, which is not less than 2048MB and shows no warning.
+                ulong physicalMemory = ram.TotalPhysicalMemory / 1024 / 1024;
 
-                if (memoryWarning == false && physicalMemory <= 2048)
+                if (memoryWarning == false && physicalMemory < 2048)
                 {
                     MessageBox.Show(Application.Current.MainWindow, "Please note that your computer has less than 2048MB of memory. Please note that some features might not work properly.", "Low Memory", MessageBoxButton.OK, MessageBoxImage.Warning);
                     // The flag is saved so the warning appears at most once per configuration.

@@ -393,7 +393,7 @@ namespace DeviceManager.WPF
                   else if (!this.isMapOpenedOffline)
                   {
                     lastActiveConnectionTime = DateTime.Now;
-                    if (testerTabPage.Visibility == System.Windows.Visibility.Visible)
+                    if (this.Dispatcher.Invoke(() => testerTabPage.Visibility) == System.Windows.Visibility.Visible)
                     {
                       PollCounter = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("MaxPollErrorCount", TypeCode.Int32));
 
@@ -523,7 +523,7 @@ namespace DeviceManager.WPF
         DeviceConnectionLive = true;
         PollCounter = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("MaxPollErrorCount", TypeCode.Int32));
 
-        var HardwareReleaseTypeList = TuningFactory.ListHardwareReleaseTypes(ApplicationBranding.CustomerCode);
+        hardwareReleaseTypeList = TuningFactory.ListHardwareReleaseTypes(ApplicationBranding.CustomerCode);
 
 
         this.Dispatcher.Invoke((Action)(() =>

@@ -3,7 +3,10 @@ using System.Windows;
 
 namespace DeviceManager.WPF.Controls.Confirmation
 {
-    /// <summary>Yes runs the action given; No closes the window.</summary>
+    /// <summary>
+    /// Yes hides the window and runs the action given, so that a failed action can show the window
+    /// again; No closes it.
+    /// </summary>
     public partial class Confirmation : Window
     {
         readonly Action onYes;
@@ -18,8 +21,13 @@ namespace DeviceManager.WPF.Controls.Confirmation
 
         void YesButton_Click(object sender, RoutedEventArgs e)
         {
-            Close();
+            Hide();
             onYes();
+        }
+
+        void NoButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
         }
     }
 }
