@@ -830,7 +830,7 @@ namespace DeviceManager.WPF
       bw.DoWork += new DoWorkEventHandler(
       delegate (object obj, DoWorkEventArgs e)
       {
-        if (SetupTableData == null)
+        if (SetupTableData == null && connectionFactory != null)
         {
           SetupTableData = connectionFactory.ReadSetupDataTable();
         }

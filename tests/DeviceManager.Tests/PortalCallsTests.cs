@@ -30,6 +30,7 @@ namespace DeviceManager.Tests
             Assert.Equal(1, device.DeviceStatusTypeID);
             Assert.Equal("Manufactured", device.DeviceStatusType.Description);
             Assert.Null(SharedDeviceMethods.GetPortalDetails(PortalURL, "009 009 009 009", "00 00 00 00", 16, "key", "auth", false));
+            Assert.Null(SharedDeviceMethods.GetPortalDetails("http://127.0.0.1:1", "001 023 004 200", "00 00 00 00", 16, "key", "auth", true));
         }
 
         [Fact]

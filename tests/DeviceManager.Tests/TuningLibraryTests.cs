@@ -99,5 +99,19 @@ namespace DeviceManager.Tests
             Assert.Equal("0", ConfigurationMethods.RetrieveSettings("NoSuchSetting", TypeCode.Int32));
             Assert.Equal("False", ConfigurationMethods.RetrieveSettings("NoSuchSetting", TypeCode.Boolean));
         }
+
+        [Fact]
+        public void SharedSettingsAtStartKeepSavedValuesAndAddTheMissingOnes()
+        {
+            ConfigurationMethods.SaveSettings("Language", "Russian");
+
+            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            config.AppSettings.Settings.Remove("MaxPollErrorCount");
+            ConfigurationMethods.CreateSharedSettings(config, 1);
+            config.Save(ConfigurationSaveMode.Modified);
+
+            Assert.Equal("Russian", ConfigurationMethods.RetrieveSettings("Language", TypeCode.String));
+            Assert.Equal("5", ConfigurationMethods.RetrieveSettings("MaxPollErrorCount", TypeCode.Int32));
+        }
     }
 }
