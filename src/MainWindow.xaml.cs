@@ -775,24 +775,9 @@ namespace DeviceManager.WPF
     /// </summary>
     public void CloneDevice()
     {
-      try
-      {
-        PauseDeviceConnectionThread = true;
-
-        this.Dispatcher.Invoke((Action)(() =>
-        {
-          statusLabel.Content = "Cloning...";
-          StartFlashWrite(CommandType.CloneWrite);
-        }));
-
-        SetConnectionImage("connected");
-        ConfirmUpDownDialog = null;
-      }
-      catch (Exception ex)
-      {
-        PauseDeviceConnectionThread = false;
-        TuningFactory.LogError("Error occured cloning the map to the device. Error: " + ex.ToString());
-      }
+      StartFlashWrite(CommandType.CloneWrite, "Cloning...");
+      SetConnectionImage("connected");
+      ConfirmUpDownDialog = null;
     }
 
     /// <summary>
@@ -805,40 +790,41 @@ namespace DeviceManager.WPF
 
     public void DoDeviceClassification()
     {
+      StartFlashWrite(CommandType.DeviceClassification, "Classifying device...");
+    }
+
+    /// <summary>
+    /// Runs on the UI thread: pauses the connection thread, shows the wait panel and runs FlashWrite
+    /// on a worker, reading the setup table from the device first when none has been read yet.
+    /// FlashWrite resumes the connection thread when it ends.
+    /// </summary>
+    private void StartFlashWrite(CommandType cmdType, string status)
+    {
       try
       {
         PauseDeviceConnectionThread = true;
-        statusLabel.Content = "Classifying device...";
-        StartFlashWrite(CommandType.DeviceClassification);
+        statusLabel.Content = status;
+        loadingPleaseWaitPanel.Visibility = System.Windows.Visibility.Visible;
+
+        BackgroundWorker bw = new BackgroundWorker();
+        bw.DoWork += new DoWorkEventHandler(
+        delegate (object obj, DoWorkEventArgs e)
+        {
+          if (SetupTableData == null && connectionFactory != null)
+          {
+            SetupTableData = connectionFactory.ReadSetupDataTable();
+          }
+          this.FlashWrite(cmdType);
+        });
+
+        bw.RunWorkerCompleted += WorkerCompleted;
+        bw.RunWorkerAsync();
       }
       catch (Exception ex)
       {
         PauseDeviceConnectionThread = false;
-        TuningFactory.LogError("Error occured classifying the device. Error: " + ex.ToString());
+        TuningFactory.LogError("Error occured starting the " + cmdType + " write to the device. Error: " + ex.ToString());
       }
-    }
-
-    /// <summary>
-    /// Shows the wait panel and runs FlashWrite on a worker, reading the setup table from the device
-    /// first when none has been read yet.
-    /// </summary>
-    private void StartFlashWrite(CommandType cmdType)
-    {
-      loadingPleaseWaitPanel.Visibility = System.Windows.Visibility.Visible;
-
-      BackgroundWorker bw = new BackgroundWorker();
-      bw.DoWork += new DoWorkEventHandler(
-      delegate (object obj, DoWorkEventArgs e)
-      {
-        if (SetupTableData == null && connectionFactory != null)
-        {
-          SetupTableData = connectionFactory.ReadSetupDataTable();
-        }
-        this.FlashWrite(cmdType);
-      });
-
-      bw.RunWorkerCompleted += WorkerCompleted;
-      bw.RunWorkerAsync();
     }
     public void FlashWrite(CommandType cmdType)
     {
