@@ -573,7 +573,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact your service provider. Error: " + ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                this.Dispatcher.Invoke(new Action(() => System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact your service provider. Error: " + ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Hand)));
                 return false;
             }
         }

@@ -689,7 +689,7 @@ namespace DeviceManager.WPF {
                             // the device panel is hidden during any failure, it stays false and
                             // the check below stops the load, even when a later read succeeds.
                             success = false;
-                            if (this.deviceControllerPanel.IsVisible)
+                            if (this.Dispatcher.Invoke(() => this.deviceControllerPanel.IsVisible))
                             {
                                 if (limitTableLoadAttempts >= 3)
                                 {
@@ -699,7 +699,7 @@ namespace DeviceManager.WPF {
                                     BreakOutOfConnectionLoop = true;
                                     Thread.Sleep(250);
                                     /* Show error message to reconnect device */
-                                    System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The limit table data string was not read correctly. Please reconnect the device", "Limit Table Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+                                    this.Dispatcher.Invoke(new Action(() => System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The limit table data string was not read correctly. Please reconnect the device", "Limit Table Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand)));
                                     return;
                                 } else {
                                     /* Attempt to reconnect connection factory */

@@ -203,11 +203,17 @@ namespace DeviceManager.WPF
                         BreakOutOfConnectionLoop = true;
 
                         SetConnectionImage("disconnected");
+                        conf.Disconnect();
                         continue;
                       }
 
                       resetComs = false;
                       activatorMapLoaded = false;
+                      // The table kept from an earlier device is dropped; an opened map waits for the upload/download dialog.
+                      if (!isMapOpenedOffline)
+                      {
+                        SetupTableData = null;
+                      }
 
                       GetConnectedDeviceDetails(newProductInfo.CalculatedSerialNo, newProductInfo.CalculatedBoardSerialNo, newProductInfo.CalculatedHardwareReleaseID, true);
 

@@ -137,7 +137,8 @@ namespace Portal
                     return Accept();
                 case "receiveDevice":
                     if (device == null || !new[] { 2, 4, 6 }.Contains(device.DeviceStatusTypeID)) return Refuse("The device is not on its way to be received.");
-                    device.DeviceStatusTypeID++;
+                    // The device's customer receives it as active; anyone else takes it one step on.
+                    device.DeviceStatusTypeID = request.MemberID == device.CustomerMemberID ? 7 : device.DeviceStatusTypeID + 1;
                     return Accept();
                 case "completeTalvaTraTest":
                     if (device == null || device.DeviceStatusTypeID != 3) return Refuse("Only a device received at TalvaTra can be tested there.");
