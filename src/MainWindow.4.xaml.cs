@@ -268,7 +268,8 @@ namespace DeviceManager.WPF
                 else
                 {
                     // Cancelling the dialog resumes the connection thread here, as a rejected file
-                    // does. After an accepted file, FlashMaphWrite resumes it when the write ends.
+                    // does. After an accepted file, FlashMaphWrite resumes it when the write ends,
+                    // or OpenMapOfflineOperation when no device is connected.
                     this.PauseDeviceConnectionThread = false;
                 }
             }
@@ -313,6 +314,15 @@ namespace DeviceManager.WPF
                 {
                     // not a valid table
                     System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The map file is not compatible with the device manager! Please try another file.", "Not compatible", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    this.PauseDeviceConnectionThread = false;
+                    return;
+                }
+
+                // With no device connected the table is kept, and the upload/download dialog offers
+                // it when the search finds a device.
+                if (this.connectionFactory == null)
+                {
+                    this.isMapOpenedOffline = true;
                     this.PauseDeviceConnectionThread = false;
                     return;
                 }
@@ -371,6 +381,7 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
                 this.activatorMapLoaded = false;
+                this.PauseDeviceConnectionThread = false;
                 System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "An error occured reading and processing the selected map file.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
 
                 TuningFactory.LogError("An error occured reading and processing the selected map file. Error: " + ex.ToString());
