@@ -2,6 +2,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Windows;
 using System.Windows.Media;
@@ -9,8 +10,9 @@ using System.Windows.Media;
 namespace TuningLibrary.BL.SharedControls.Download
 {
     /// <summary>
-    /// Downloads the URL into the folder given (the program's folder when null). DialogResult is true
-    /// when the file arrived, false on an error or when cancelled.
+    /// Downloads the URL into the folder given (the program's folder when null); a zip is unpacked
+    /// there, replacing files of the same name. DialogResult is true when the file arrived (and was
+    /// unpacked), false on an error or when cancelled.
     /// </summary>
     public partial class DownloadDialog : Window
     {
@@ -35,7 +37,34 @@ namespace TuningLibrary.BL.SharedControls.Download
                 if (File.Exists(path)) File.Delete(path);
                 if (e.Error != null) MessageBox.Show(this, "The download failed: " + e.Error.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
             }
+            else if (Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase))
+            {
+                try
+                {
+                    Unpack(path);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(this, "The download could not be unpacked: " + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                    if (IsVisible) DialogResult = false;
+                    return;
+                }
+            }
             if (IsVisible) DialogResult = e.Error == null && !e.Cancelled;
+        }
+
+        static void Unpack(string zipPath)
+        {
+            string folder = Path.GetDirectoryName(zipPath);
+            using (ZipArchive archive = ZipFile.OpenRead(zipPath))
+            {
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    string target = Path.Combine(folder, entry.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    if (entry.Name != "") entry.ExtractToFile(target, true);
+                }
+            }
         }
     }
 }
