@@ -32,7 +32,8 @@ namespace TuningLibrary.BL.SharedControls.Download
 
         void Completed(AsyncCompletedEventArgs e, string path)
         {
-            if (e.Error != null || e.Cancelled)
+            bool arrived = e.Error == null && !e.Cancelled;
+            if (!arrived)
             {
                 if (File.Exists(path)) File.Delete(path);
                 if (e.Error != null) MessageBox.Show(this, "The download failed: " + e.Error.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -46,11 +47,10 @@ namespace TuningLibrary.BL.SharedControls.Download
                 catch (Exception ex)
                 {
                     MessageBox.Show(this, "The download could not be unpacked: " + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
-                    if (IsVisible) DialogResult = false;
-                    return;
+                    arrived = false;
                 }
             }
-            if (IsVisible) DialogResult = e.Error == null && !e.Cancelled;
+            if (IsVisible) DialogResult = arrived;
         }
 
         static void Unpack(string zipPath)
