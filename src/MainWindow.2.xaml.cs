@@ -677,8 +677,8 @@ namespace DeviceManager.WPF
                         var strResult = client.DownloadString(new Uri(ApplicationBranding.PortalURL + "/softwarecontroller/listManufacturerDispatchGroupDetails/" + SessionMember.MemberID.ToString()));
 
                         // An empty or whitespace-only reply is treated the same as a group with no
-                        // device list: the label shows "Not detected" and the group data is
-                        // cleared.
+                        // device list: the label shows "Not detected", the group data is cleared
+                        // and the group button is hidden.
                         if (strResult != null && strResult.ToString().Trim() != "")
                         {
                             SessionManGroupData = JsonConvert.DeserializeObject<ManufacturerDispatchGroupDeviceManagerDTO>(strResult);
@@ -711,12 +711,14 @@ namespace DeviceManager.WPF
                             {
                                 dispatchGroupInfoLabel.Content = "Not detected";
                                 SessionManGroupData = null;
+                                dispatchGroupButton.Visibility = System.Windows.Visibility.Collapsed;
                             }
                         }
                         else
                         {
                             dispatchGroupInfoLabel.Content = "Not detected";
                             SessionManGroupData = null;
+                            dispatchGroupButton.Visibility = System.Windows.Visibility.Collapsed;
                         }
                     }
                 }

@@ -69,8 +69,8 @@ namespace DeviceManager.WPF
 
         /// <summary>
         /// Prints the dispatch sheet first, then marks the group as dispatched on the portal. The
-        /// portal is only called after the print dialog is accepted. If the dialog is cancelled,
-        /// the group stays undispatched and the wait panel is hidden.
+        /// portal is only called after the print dialog is accepted. If the dialog is cancelled or
+        /// the sheet fails, the group stays undispatched and the wait panel is hidden.
         /// </summary>
         private void SendManufacturerDispatchGroup()
         {
@@ -160,6 +160,11 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
                 TuningFactory.LogError("An error occured dispatching the device. Error: " + ex.ToString());
+                Dispatcher.Invoke(new Action(() =>
+                {
+                    MessageBox.Show(Application.Current.MainWindow, "An error occured building or printing the dispatch sheet. The group was not dispatched.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    loadingPleaseWaitPanel.Visibility = Visibility.Collapsed;
+                }));
             }
         }
 

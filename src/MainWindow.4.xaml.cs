@@ -279,6 +279,8 @@ namespace DeviceManager.WPF
                 TuningFactory.LogError("An error occured opening the selected file. Error: " + ex.ToString());
                 #endregion
 
+                this.PauseDeviceConnectionThread = false;
+
                 System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "An error occured opening the selected file.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 
@@ -369,6 +371,7 @@ namespace DeviceManager.WPF
                         }));
 
                         this.activatorMapLoaded = false;
+                        this.PauseDeviceConnectionThread = false;
                         TuningFactory.LogError("An error occured starting the writing file to the device. Error: " + ex.ToString());
                     }
                 }
@@ -412,17 +415,20 @@ namespace DeviceManager.WPF
                 // replies take the failure branch.
                 if (writeResponseData != null && writeResponseData.Length > 0 && writeResponseData[0] == writeData.CommandData[0])
                 {
-                    // This block runs on the UI thread, so the one-second wait and the table read
-                    // below block the window while they run.
+                    // The one-second wait and the table read run on this worker thread, between
+                    // the two UI blocks, so the window keeps responding while they run.
                     this.Dispatcher.Invoke(new Action(() =>
                     {
                         this.loadingPleaseWaitPanelText.Text = "Loading, Please wait...";
                         this.statusLabel.Content = "Save was successful.";
                         this.commands.Clear(); // Reset Client commands collections
+                    }));
 
-                        Thread.Sleep(1000);
-                        byte[] deviceNewSetupData = this.connectionFactory.ReadSetupDataTable(); // read map to be sure its the right amount of bytes
+                    Thread.Sleep(1000);
+                    byte[] deviceNewSetupData = this.connectionFactory.ReadSetupDataTable(); // read map to be sure its the right amount of bytes
 
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
                         if (deviceNewSetupData != null && deviceNewSetupData.Length > 0)
                         {
                             // This code is already on the dispatcher thread, so this Invoke runs

@@ -233,10 +233,10 @@ namespace DeviceManager.WPF {
                                 this.deviceStatusTextBox.Text = ConnectedDeviceDetails.DeviceStatusType.Description;
                                 this.batchNoTextBox.Text = ConnectedDeviceDetails.BatchNo.ToString();
                                 // BoardDate is shown as its first two digits, a slash and the next
-                                // two digits, so 1208 becomes "12/08". Zero or negative values are
-                                // shown as plain numbers.
+                                // two digits, so 1208 becomes "12/08" and 812 (0812) "08/12". Zero
+                                // or negative values are shown as plain numbers.
                                 if(ConnectedDeviceDetails.BoardDate > 0){
-                                    this.boardDateTextBox.Text = ConnectedDeviceDetails.BoardDate.ToString().Substring(0, 2) + "/" + ConnectedDeviceDetails.BoardDate.ToString().Substring(2, 2);
+                                    this.boardDateTextBox.Text = ConnectedDeviceDetails.BoardDate.ToString("0000").Substring(0, 2) + "/" + ConnectedDeviceDetails.BoardDate.ToString("0000").Substring(2, 2);
                                 } else {
                                     this.boardDateTextBox.Text = ConnectedDeviceDetails.BoardDate.ToString();
                                 }
@@ -674,8 +674,9 @@ namespace DeviceManager.WPF {
                         }
                     }));
                     // Only these firmware program numbers need the limit table before the setup
-                    // table is used. Other programs go straight to the portal lookup.
-                    if (ProductInfo.FirmwareProgramNo == 247 || ProductInfo.FirmwareProgramNo == 248 || ProductInfo.FirmwareProgramNo == 251 || ProductInfo.FirmwareProgramNo == 252)
+                    // table is used. Other programs, and a product that was not read, go straight
+                    // to the portal lookup.
+                    if (ProductInfo != null && (ProductInfo.FirmwareProgramNo == 247 || ProductInfo.FirmwareProgramNo == 248 || ProductInfo.FirmwareProgramNo == 251 || ProductInfo.FirmwareProgramNo == 252))
                     {
                         bool success = true;
                         int limitTableLoadAttempts = 0;

@@ -506,6 +506,15 @@ namespace DeviceManager.WPF
                     loadingPleaseWaitPanel.Visibility = Visibility.Collapsed;
                 }));
 
+                ((WebClient)sender).Dispose();
+                // A failed or cancelled download leaves no whole file to open.
+                if (ec.Error != null || ec.Cancelled)
+                {
+                    TuningFactory.LogError("The startup map file was not downloaded from the web! Error: " + ec.Error);
+                    this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "An error occured downloading the startup map file from the web!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand)));
+                    return;
+                }
+
                 // The path is validated again from the stored name rather than trusted from the
                 // download call.
                 string localMapPath = GetStartupMapPath(selectedStartupMapFile);

@@ -56,7 +56,7 @@ namespace DeviceManager.WPF
                     if (brandList.Contains("/" + ApplicationBranding.TunerName))
                     {
                         List<String> downloadList = SharedDeviceMethods.ListDirectoryFolders(rootDirURL + ApplicationBranding.TunerName, false);
-                        downloadList = downloadList.FindAll(x => x.Contains(".zip"));
+                        downloadList = downloadList?.FindAll(x => x.Contains(".zip"));
                         if (downloadList != null && downloadList.Count > 0)
                         {
                             var downloadMatch = downloadList.LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));

@@ -181,10 +181,10 @@ namespace DeviceManager.WPF
                             {
                                 if (this.deviceControllerPanel.IsVisible && this.ProductInfo != null)
                                 {
-                                    // Serials are compared as concatenated decimal text, most
-                                    // significant part first. For example, parts 1, 2, 3, 4 give
-                                    // "1234".
-                                    if (this.newProductInfo.DeviceSerialNumber3.ToString() + this.newProductInfo.DeviceSerialNumber2.ToString() + this.newProductInfo.DeviceSerialNumber1.ToString() + this.newProductInfo.DeviceSerialNumber0.ToString() == this.ProductInfo.DeviceSerialNumber3.ToString() + this.ProductInfo.DeviceSerialNumber2.ToString() + this.ProductInfo.DeviceSerialNumber1.ToString() + this.ProductInfo.DeviceSerialNumber0.ToString())
+                                    // Serials are compared as their calculated text, most
+                                    // significant part first with each part padded to three
+                                    // digits, so parts 1, 23 and 12, 3 stay apart.
+                                    if (this.newProductInfo.CalculatedSerialNo == this.ProductInfo.CalculatedSerialNo)
                                     {
                                         // For the same serial with a different SoftwareVersion,
                                         // ConnectionForm is closed and a message is shown before

@@ -225,6 +225,11 @@ namespace DeviceManager.WPF
                           {
                             System.Windows.MessageBox.Show("The device is blacklisted. Perform blacklist operation here if the values is not yet blanked out. Set red label to indicate the device is BL");
                           }));
+                          // A blacklisted device is not opened: the search ends as on a version mismatch.
+                          BreakOutOfConnectionLoop = true;
+                          SetConnectionImage("disconnected");
+                          conf.Disconnect();
+                          continue;
                         }
                         else if (ConnectedDeviceDetails.ForceAllowClassification)
                         {
@@ -688,7 +693,7 @@ namespace DeviceManager.WPF
         }
         else
         {
-          MessageBox.Show(Application.Current.MainWindow, "An error occured loading the new data to the PC. Please reconnect the device and try again.", "Error", MessageBoxButton.YesNoCancel, MessageBoxImage.Error);
+          MessageBox.Show(Application.Current.MainWindow, "An error occured loading the new data to the PC. Please reconnect the device and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
       }
       catch (Exception ex)
@@ -774,6 +779,7 @@ namespace DeviceManager.WPF
       {
         PauseDeviceConnectionThread = false;
         TuningFactory.LogError("Error occured uploading the map to the device. Error: " + ex.ToString());
+        MessageBox.Show(Application.Current.MainWindow, "An error occured preparing the download to the device. Please reconnect the device and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
       }
     }
     /// <summary>
@@ -860,24 +866,27 @@ namespace DeviceManager.WPF
             loadingPleaseWaitPanelText.Text = "Loading, Please wait...";
             statusLabel.Content = "Save was successful.";
             commands.Clear();
+          }));
 
-           //reload version
-            DateTime expireTime = DateTime.Now.AddMinutes(1);
-            
-            while (DateTime.Now < expireTime)
+          //reload version, on this worker thread so that the window keeps responding
+          DateTime expireTime = DateTime.Now.AddMinutes(1);
+
+          while (DateTime.Now < expireTime)
+          {
+            byte[] productData = connectionFactory.ReadProductTable();
+            if (productData != null && productData.Length > 0)
             {
-              byte[] productData = connectionFactory.ReadProductTable();
-              if (productData != null && productData.Length > 0)
-              {
-                break;
-              }
-              else
-              {
-                System.Threading.Thread.Sleep(250);
-              }
+              break;
             }
+            else
+            {
+              System.Threading.Thread.Sleep(250);
+            }
+          }
 
-            byte[] deviceNewSetupData = connectionFactory.ReadSetupDataTable();
+          byte[] deviceNewSetupData = connectionFactory.ReadSetupDataTable();
+          this.Dispatcher.Invoke((Action)(() =>
+          {
             if (deviceNewSetupData != null && deviceNewSetupData.Length > 0)
             {
               this.Dispatcher.Invoke((Action)(() =>
