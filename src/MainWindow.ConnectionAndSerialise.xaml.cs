@@ -305,8 +305,8 @@ namespace DeviceManager.WPF
                     // below, which shows the internet-connection message rather than the portal's
                     // own message.
                     var strResult = client.UploadString(new Uri(ApplicationBranding.PortalURL + "/softwarecontroller/addDevice"), "POST", strData);
-                    ResponseDTO clasResult = JsonConvert.DeserializeObject<ResponseDTO>(strResult);
-                    if (clasResult.Success)
+                    ResponseDTO result = JsonConvert.DeserializeObject<ResponseDTO>(strResult);
+                    if (result.Success)
                     {
                         //Retrieve the product info
                         ProductInfo = SharedDeviceMethods.ReadProductInfoDataFromByteArray(SharedDeviceMethods.ReadProductInfoData(this.connectionFactory));
@@ -332,7 +332,7 @@ namespace DeviceManager.WPF
                     {
                         this.Dispatcher.Invoke((Action)(() =>
                         {
-                            System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, clasResult.Message, "Error", MessageBoxButton.OK,
+                            System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, result.Message, "Error", MessageBoxButton.OK,
                             MessageBoxImage.Warning);
                         }));
                     }
@@ -533,17 +533,17 @@ namespace DeviceManager.WPF
                 }));
 
                 Command command = new Command(CommandType.DeviceSerialisation, bytes);
-                byte[] DeviceResult = connectionFactory.WriteToSerial(command, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
+                byte[] deviceResult = connectionFactory.WriteToSerial(command, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
 
-                if (DeviceResult != null)
+                if (deviceResult != null)
                 {
-                    if (DeviceResult.Length > 0)
+                    if (deviceResult.Length > 0)
                     {
                         // The write counts as accepted only when the device's reply starts with
                         // the same byte that was sent first (251). The portal is updated only on
                         // that echo. Null, empty or mismatched replies all show the same retry
                         // warning and leave the portal untouched.
-                        if (DeviceResult[0] == command.CommandData[0])
+                        if (deviceResult[0] == command.CommandData[0])
                         {
                             using (WebClient client = new WebClient())
                             {
@@ -572,8 +572,8 @@ namespace DeviceManager.WPF
 
                                 //Send the dispatch command
                                 var strResult = client.UploadString(new Uri(ApplicationBranding.PortalURL + "/softwarecontroller/markDeviceAsDispatch"), "POST", strData);
-                                ResponseDTO clasResult = JsonConvert.DeserializeObject<ResponseDTO>(strResult);
-                                if (clasResult.Success)
+                                ResponseDTO result = JsonConvert.DeserializeObject<ResponseDTO>(strResult);
+                                if (result.Success)
                                 {
                                     this.Dispatcher.Invoke((Action)(() =>
                                     {
@@ -596,7 +596,7 @@ namespace DeviceManager.WPF
                                 {
                                     this.Dispatcher.Invoke((Action)(() =>
                                     {
-                                        System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, clasResult.Message, "Error", MessageBoxButton.OK,
+                                        System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, result.Message, "Error", MessageBoxButton.OK,
                                         MessageBoxImage.Warning);
                                     }));
                                 }

@@ -292,25 +292,25 @@ namespace DeviceManager.WPF
 
                     // The table is rebuilt from SetupTableData, so whatever is in that buffer at
                     // this moment is what goes to the device.
-                    SetupTable tableEntites = DeviceMethods.ReadSetupTableFromByte(SetupTableData);
+                    SetupTable setupTable = DeviceMethods.ReadSetupTableFromByte(SetupTableData);
 
                     // All three password fields are zeroed in the table that is sent.
-                    tableEntites.Password1 = 0;
-                    tableEntites.Password2 = 0;
-                    tableEntites.Password3 = 0;      
+                    setupTable.Password1 = 0;
+                    setupTable.Password2 = 0;
+                    setupTable.Password3 = 0;      
 
-                    byte[] dataToSend = DeviceMethods.CreateSetupTableByteArray(tableEntites, false);
+                    byte[] dataToSend = DeviceMethods.CreateSetupTableByteArray(setupTable, false);
                     // The first byte is overwritten after the array is built, so the builder's own
                     // first byte never reaches the device.
                     dataToSend[0] = 246;
 
                     Command command = new Command(CommandType.FlashWrite, dataToSend);
-                    byte[] myReceivedByteArray = connectionFactory.WriteToSerial(command, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
+                    byte[] response = connectionFactory.WriteToSerial(command, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
 
                     // The write counts as successful only if there is a reply and its first byte
                     // matches the first byte of the command data. A null or empty reply counts as
                     // a failure.
-                    if (myReceivedByteArray != null && myReceivedByteArray.Length > 0 && myReceivedByteArray[0] == command.CommandData[0])
+                    if (response != null && response.Length > 0 && response[0] == command.CommandData[0])
                     {
                         Dispatcher.Invoke(new Action(() =>
                         {

@@ -125,7 +125,7 @@ namespace DeviceManager.WPF
                 {
                     List<ComboBoxBindItem> cbProductReleases = TuningFactory.ListProductReleaseTypes(ApplicationDataViewModel.Language);
                     List<ComboBoxBindItem> cbFirmwareVersions = TuningFactory.ListFirmwareVersionTypes();
-                    List<ComboBoxBindItem> cbHarwareReleases = TuningFactory.ListHardwareReleaseTypes(ApplicationBranding.CustomerCode);
+                    List<ComboBoxBindItem> cbHardwareReleases = TuningFactory.ListHardwareReleaseTypes(ApplicationBranding.CustomerCode);
 
                     deviceSerialNumberTextBox.Text = product.CalculatedSerialNo;
                     boardSerialNumberTextBox.Text = product.CalculatedBoardSerialNo;
@@ -133,7 +133,7 @@ namespace DeviceManager.WPF
 
                     // When no description matches, the raw ID is shown. The device image is
                     // changed only for a known hardware release.
-                    var hwRelease = cbHarwareReleases.Find(h => h.ID == product.CalculatedHardwareReleaseID);
+                    var hwRelease = cbHardwareReleases.Find(h => h.ID == product.CalculatedHardwareReleaseID);
                     if (hwRelease != null)
                     {
                         hardwareReleaseTextBox.Text = hwRelease.Description;
@@ -655,13 +655,13 @@ namespace DeviceManager.WPF
                 this.Left = Convert.ToDouble(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("WindowLocationX", TypeCode.Double));
                 this.Top = Convert.ToDouble(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("WindowLocationY", TypeCode.Double));
 
-                var x = TuningLibrary.BL.Methods.SharedDeviceMethods.GetTunerImage(ApplicationBranding.CustomerCode);
+                var tunerImage = TuningLibrary.BL.Methods.SharedDeviceMethods.GetTunerImage(ApplicationBranding.CustomerCode);
                 this.Icon = TuningLibrary.BL.Methods.SharedDeviceMethods.GetTunerIcon(ApplicationBranding.CustomerCode);
                 // The image from the XAML stays in place when no tuner image exists for this
                 // customer code.
-                if (x != null)
+                if (tunerImage != null)
                 {
-                    devicePictureBox.Source = x;
+                    devicePictureBox.Source = tunerImage;
                 }
 
                 SetScreenAccess();

@@ -42,14 +42,14 @@ namespace DeviceManager.WPF
             {
                 using (var client = new WebClient())
                 {
-                    dynamic searchCriteria = new ExpandoObject();                      
-                    searchCriteria.deviceID = this.ConnectedDeviceDetails.DeviceID;
-                    searchCriteria.memberID = this.SessionMember.MemberID;
+                    dynamic sendData = new ExpandoObject();                      
+                    sendData.deviceID = this.ConnectedDeviceDetails.DeviceID;
+                    sendData.memberID = this.SessionMember.MemberID;
                     // The change set and development numbers are joined with no separator.
                     // ReleaseVersion "2", ChangeSetNo 15 and DevelopmentNo 3 give "V2.153".
-                    searchCriteria.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                    sendData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
 
-                    string serializedExpandoObject = JsonConvert.SerializeObject(searchCriteria);                    
+                    string serializedExpandoObject = JsonConvert.SerializeObject(sendData);                    
 
                     client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
                     client.Headers.Add("apikey", this.appAPIKey); 
@@ -147,12 +147,12 @@ namespace DeviceManager.WPF
             {
                 using (var client = new WebClient())
                 {
-                    dynamic searchCriteria = new ExpandoObject();
-                    searchCriteria.deviceID = this.ConnectedDeviceDetails.DeviceID;
-                    searchCriteria.memberID = this.SessionMember.MemberID;
-                    searchCriteria.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                    dynamic sendData = new ExpandoObject();
+                    sendData.deviceID = this.ConnectedDeviceDetails.DeviceID;
+                    sendData.memberID = this.SessionMember.MemberID;
+                    sendData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
 
-                    string serializedExpandoObject = JsonConvert.SerializeObject(searchCriteria);
+                    string serializedExpandoObject = JsonConvert.SerializeObject(sendData);
 
                     client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
                     client.Headers.Add("apikey", this.appAPIKey);
@@ -230,11 +230,11 @@ namespace DeviceManager.WPF
 
             try
             {
-                OpenFileDialog openFileDialog1 = new OpenFileDialog();
+                OpenFileDialog openFileDialog = new OpenFileDialog();
 
-                openFileDialog1.Title = "Select a file";
-                openFileDialog1.Filter = "Files (" + ApplicationBranding.DeviceManagerFileExtensions + ")|" + ApplicationBranding.DeviceManagerFileExtensions;
-                openFileDialog1.RestoreDirectory = true;
+                openFileDialog.Title = "Select a file";
+                openFileDialog.Filter = "Files (" + ApplicationBranding.DeviceManagerFileExtensions + ")|" + ApplicationBranding.DeviceManagerFileExtensions;
+                openFileDialog.RestoreDirectory = true;
 
                 // set the map path from the app configuration
                 string lastMapPath = ConfigurationMethods.RetrieveSettings("MapPath", TypeCode.String);
@@ -242,21 +242,21 @@ namespace DeviceManager.WPF
                 // opens in its default folder.
                 if (lastMapPath != null && lastMapPath.Trim() != "" && Directory.Exists(lastMapPath))
                 {
-                    openFileDialog1.InitialDirectory = lastMapPath;
+                    openFileDialog.InitialDirectory = lastMapPath;
                 }
 
-                if (openFileDialog1.ShowDialog() == true)
+                if (openFileDialog.ShowDialog() == true)
                 {
                     // The branding list, for example "*.abc;*.def", becomes ".abc" and ".def". It
                     // is matched case-insensitively against Path.GetExtension, which includes the
                     // dot. This also catches names typed into the dialog outside the filter, and
                     // only accepted files update MapPath.
-                    if(ApplicationBranding.DeviceManagerFileExtensions.ToLower().Replace("*","").Split(';').Contains(Path.GetExtension(openFileDialog1.FileName).ToLower()))
+                    if(ApplicationBranding.DeviceManagerFileExtensions.ToLower().Replace("*","").Split(';').Contains(Path.GetExtension(openFileDialog.FileName).ToLower()))
                     {
                         // save the new path to the app configuration
-                        ConfigurationMethods.SaveSettings("MapPath", Path.GetDirectoryName(openFileDialog1.FileName));
+                        ConfigurationMethods.SaveSettings("MapPath", Path.GetDirectoryName(openFileDialog.FileName));
 
-                        this.OpenFile(openFileDialog1.FileName);
+                        this.OpenFile(openFileDialog.FileName);
                     }
                     else
                     {
@@ -268,7 +268,7 @@ namespace DeviceManager.WPF
                 else
                 {
                     // Cancelling the dialog resumes the connection thread here, as a rejected file
-                    // does. After an accepted file, FlashMaphWrite resumes it when the write ends,
+                    // does. After an accepted file, FlashMapWrite resumes it when the write ends,
                     // or OpenMapOfflineOperation when no device is connected.
                     this.PauseDeviceConnectionThread = false;
                 }
@@ -349,13 +349,13 @@ namespace DeviceManager.WPF
                             this.loadingPleaseWaitPanelText.Text = "Writing file to device...";
                         }));
 
-                        // FlashMaphWrite catches its own exceptions, so the catch below covers
+                        // FlashMapWrite catches its own exceptions, so the catch below covers
                         // only creating and starting the worker.
                         BackgroundWorker worker = new BackgroundWorker();
                         worker.WorkerReportsProgress = true;
                         worker.DoWork += (object obj, DoWorkEventArgs e) =>
                         {
-                            this.FlashMaphWrite(newArray);
+                            this.FlashMapWrite(newArray);
                         };
 
                         worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
@@ -393,7 +393,7 @@ namespace DeviceManager.WPF
         /// <summary>
         /// Runs on a BackgroundWorker thread, so every UI change goes through the Dispatcher.
         /// </summary>
-        public void FlashMaphWrite(byte[] mapData)
+        public void FlashMapWrite(byte[] mapData)
         {
             try
             {
@@ -544,7 +544,7 @@ namespace DeviceManager.WPF
                         // Bytes are taken in consecutive groups of three. A group is passed to
                         // ProcessTableLimitDataSet only when the next byte arrives, so each group
                         // is handled at the start of the following iteration.
-                        foreach (byte cii in limitResultData)
+                        foreach (byte limitByte in limitResultData)
                         {
                             if (byteOneSet && byteTwoSet && byteThreeSet)
                             {
@@ -557,17 +557,17 @@ namespace DeviceManager.WPF
 
                             if (!byteOneSet)
                             {
-                                byteOne = Convert.ToInt32(cii);
+                                byteOne = Convert.ToInt32(limitByte);
                                 byteOneSet = true;
                             }
                             else if (!byteTwoSet)
                             {
-                                byteTwo = Convert.ToInt32(cii);
+                                byteTwo = Convert.ToInt32(limitByte);
                                 byteTwoSet = true;
                             }
                             else
                             {
-                                byteThree = Convert.ToInt32(cii);
+                                byteThree = Convert.ToInt32(limitByte);
                                 byteThreeSet = true;
                             }
 

@@ -49,7 +49,7 @@ namespace DeviceManager.WPF
             try
             {
                 var rootDirURL = "http://portal.updates.example/Portal/brand/";
-                string currentDirExists = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                string currentDirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
                 List<String> brandList = SharedDeviceMethods.ListDirectoryFolders(rootDirURL, true);
                 if (brandList != null && brandList.Count > 0)
                 {
@@ -75,8 +75,8 @@ namespace DeviceManager.WPF
                                             var dialog = new TuningLibrary.BL.SharedControls.Download.DownloadDialog(url, downloadMatch, (string)null, downloadMatch, br);
                                             if (dialog.ShowDialog() == true)
                                             {
-                                                currentDirExists = AppDomain.CurrentDomain.BaseDirectory.ToString();
-                                                var currentDirExe = Directory.GetFiles(currentDirExists, "*.exe").ToList().LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));
+                                                currentDirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                                                var currentDirExe = Directory.GetFiles(currentDirectory, "*.exe").ToList().LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));
 
                                                 string currentConfigFile = AppDomain.CurrentDomain.BaseDirectory + "\\" + AppDomain.CurrentDomain.FriendlyName + ".config";
                                                 // The <AppName>.exe.config name
@@ -181,22 +181,22 @@ namespace DeviceManager.WPF
                                     fileType = "*.ESfirm";
                                     break;
                             }
-                            OpenFileDialog openFileDialog1 = new OpenFileDialog();
-                            openFileDialog1.Title = "Select a file";
-                            openFileDialog1.Filter = "Firmware files (" + fileType + ")|" + fileType;
-                            openFileDialog1.RestoreDirectory = true;
+                            OpenFileDialog openFileDialog = new OpenFileDialog();
+                            openFileDialog.Title = "Select a file";
+                            openFileDialog.Filter = "Firmware files (" + fileType + ")|" + fileType;
+                            openFileDialog.RestoreDirectory = true;
 
                             string currentFirmwarePath = ConfigurationMethods.RetrieveSettings("FirmwarePath", TypeCode.String);
                             if (currentFirmwarePath != null && currentFirmwarePath.Trim() != "" && Directory.Exists(currentFirmwarePath))
                             {
-                                openFileDialog1.InitialDirectory = currentFirmwarePath;
+                                openFileDialog.InitialDirectory = currentFirmwarePath;
                             }
-                            if (openFileDialog1.ShowDialog() == true)
+                            if (openFileDialog.ShowDialog() == true)
                             {
-                                if (MessageBox.Show(Application.Current.MainWindow, "You are about to write the file (" + openFileDialog1.FileName + ") to the connected device." + Environment.NewLine + Environment.NewLine + "PLEASE DO NOT TURN THE POWER OFF UNTIL THE BOOTLOADER IS FINISHED! CLOSE ALL SPITRONICS AND ECU/TCU PROGRAMS THAT MAY INTERFERE WITH THE COMPORT. THEY MAY CORRUPT THE DOWNLOAD ROTINE." + Environment.NewLine + Environment.NewLine + " Are you sure you want to continue?", "Confirmation", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                                if (MessageBox.Show(Application.Current.MainWindow, "You are about to write the file (" + openFileDialog.FileName + ") to the connected device." + Environment.NewLine + Environment.NewLine + "PLEASE DO NOT TURN THE POWER OFF UNTIL THE BOOTLOADER IS FINISHED! CLOSE ALL SPITRONICS AND ECU/TCU PROGRAMS THAT MAY INTERFERE WITH THE COMPORT. THEY MAY CORRUPT THE DOWNLOAD ROTINE." + Environment.NewLine + Environment.NewLine + " Are you sure you want to continue?", "Confirmation", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                                 {
-                                    LastOpenedFirmware = openFileDialog1.FileName;
-                                    ConfigurationMethods.SaveSettings("FirmwarePath", Path.GetDirectoryName(openFileDialog1.FileName));
+                                    LastOpenedFirmware = openFileDialog.FileName;
+                                    ConfigurationMethods.SaveSettings("FirmwarePath", Path.GetDirectoryName(openFileDialog.FileName));
                                     manualStartDeviceFirmwareUpload(LastOpenedFirmware, false);
                                 }
                             }
