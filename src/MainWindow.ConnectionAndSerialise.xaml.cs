@@ -292,7 +292,7 @@ namespace DeviceManager.WPF
                     query.MemberID = SessionMember.MemberID;
                     // ChangeSetNo and DevelopmentNo are joined with no separator. A change set of
                     // 45 and development number 3 end as ".453" after the release version.
-                    query.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                    query.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo;
 
                     string strData = JsonConvert.SerializeObject(query);
 
@@ -561,7 +561,7 @@ namespace DeviceManager.WPF
                                 query.DeviceID = this.ConnectedDeviceDetails.DeviceID;
                                 query.MemberID = this.SessionMember.MemberID;
                                 query.BatchNo = sessionBatchNo;
-                                query.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                                query.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo;
 
                                 string strData = JsonConvert.SerializeObject(query);
 
@@ -679,7 +679,7 @@ namespace DeviceManager.WPF
                         // An empty or whitespace-only reply is treated the same as a group with no
                         // device list: the label shows "Not detected", the group data is cleared
                         // and the group button is hidden.
-                        if (strResult != null && strResult.ToString().Trim() != "")
+                        if (strResult != null && strResult.Trim() != "")
                         {
                             SessionManGroupData = JsonConvert.DeserializeObject<ManufacturerDispatchGroupDeviceManagerDTO>(strResult);
 
@@ -704,7 +704,7 @@ namespace DeviceManager.WPF
                                 }
                                 else
                                 {
-                                    dispatchGroupInfoLabel.Content = "Batch No: " + sessionBatchNo.ToString() + ", Group ID: " + SessionManGroupData.ManufacturerDispatchGroupID.ToString() + ", Device Count: " + SessionManGroupData.DeviceSerialNumbers.Count.ToString();
+                                    dispatchGroupInfoLabel.Content = "Batch No: " + sessionBatchNo + ", Group ID: " + SessionManGroupData.ManufacturerDispatchGroupID.ToString() + ", Device Count: " + SessionManGroupData.DeviceSerialNumbers.Count.ToString();
                                 }
                             }
                             else

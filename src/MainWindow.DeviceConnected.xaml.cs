@@ -22,7 +22,7 @@ namespace DeviceManager.WPF
         /// </summary>
         public void ConnectionFactory_DeviceConnected(ToolManager.States states, bool success)
         {
-            if (states == ToolManager.States.ReadDeviceDetails & success)
+            if (states == ToolManager.States.ReadDeviceDetails && success)
             {
                 // All work below runs on the window's dispatcher thread. Nested Dispatcher.Invoke
                 // calls made from inside it therefore run at once, in order, so the setup and

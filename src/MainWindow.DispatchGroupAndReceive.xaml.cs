@@ -103,7 +103,7 @@ namespace DeviceManager.WPF
                 int index = 1;
                 foreach (string serialNumber in SessionManGroupData.DeviceSerialNumbers)
                 {
-                    doc.Blocks.Add(new Paragraph(new System.Windows.Documents.Run(index.ToString() + ". " + serialNumber.ToString())));
+                    doc.Blocks.Add(new Paragraph(new System.Windows.Documents.Run(index.ToString() + ". " + serialNumber)));
                     index++;
                 }
 
@@ -184,7 +184,7 @@ namespace DeviceManager.WPF
                     // ChangeSetNo and DevelopmentNo are joined with no separator. For example,
                     // ReleaseVersion "2.1", ChangeSetNo 45 and DevelopmentNo 3 give "… Device
                     // Manager V2.1.453".
-                    sendData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                    sendData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo;
 
                     string content = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
 
@@ -391,7 +391,7 @@ namespace DeviceManager.WPF
                     // The success path below also reads ProductInfo.
                     sendData.deviceID = ConnectedDeviceDetails.DeviceID;
                     sendData.memberID = SessionMember.MemberID;       
-                    sendData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                    sendData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo;
 
                     string content = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
 

@@ -146,7 +146,7 @@ namespace DeviceManager.WPF {
                     // prefilled, trimmed, so "first, second" gives "first".
                     if (rememberEmailAddress.Contains(","))
                     {
-                        rememberEmailAddress = rememberEmailAddress.Split(',')[0].ToString().Trim();
+                        rememberEmailAddress = rememberEmailAddress.Split(',')[0].Trim();
                     }
                     loginWindow = new DeviceManager.WPF.Controls.Login.Login(SetSessionLoginDetails, CloseLoginWindowCallback, rememberEmailAddress, ApplicationBranding.PortalURL, GetLanguageDictionary(ApplicationDataViewModel.Language), ApplicationBranding.CustomerCode);
                     loginWindow.Owner = this;
@@ -496,7 +496,7 @@ namespace DeviceManager.WPF {
                     this.loggedInUserCompanyLabel.Content = SessionMember.CompanyName;
                     this.logoutButton.Visibility = Visibility.Visible;
                     this.loginButton.Visibility = Visibility.Collapsed;
-                    if (emailAddress != null && emailAddress.ToString().Trim() != "")
+                    if (emailAddress != null && emailAddress.Trim() != "")
                     {
                         ConfigurationMethods.SaveSettings("RememberEmailAddress", emailAddress);
                     }
@@ -542,7 +542,7 @@ namespace DeviceManager.WPF {
                     ApplicationDataViewModel.AirTemperature = Convert.ToInt32(data[6]);
                     ApplicationDataViewModel.POT = Convert.ToInt32(data[7]);
                     // Battery arrives in tenths: byte 124 gives 12.4.
-                    ApplicationDataViewModel.Battery = Convert.ToDouble((Convert.ToDouble(data[8]) / 10));
+                    ApplicationDataViewModel.Battery = Convert.ToDouble(data[8]) / 10;
                     ApplicationDataViewModel.Altitude = Convert.ToInt32(data[9]);
                     ApplicationDataViewModel.FuelPressure = Convert.ToInt32(data[10]);
                     ApplicationDataViewModel.DownSwitch = Convert.ToInt32(data[11]);

@@ -202,7 +202,7 @@ namespace DeviceManager.WPF
                     var fwVersion = cbFirmwareVersions.Find(f => f.ID == product.FirmwareVersion);
                     // With SoftwareVersion 3, ProtocolVersion 2 and description "beta", this shows
                     // "3.2.BETA". Without a matching description it shows "3.2".
-                    if (fwVersion != null) versionTextBox.Text = product.SoftwareVersion + "." + product.ProtocolVersion + "." + fwVersion.Description.ToString().ToUpper();
+                    if (fwVersion != null) versionTextBox.Text = product.SoftwareVersion + "." + product.ProtocolVersion + "." + fwVersion.Description.ToUpper();
                     else versionTextBox.Text = product.SoftwareVersion + "." + product.ProtocolVersion;
 
                     brandCodeTextBox.Text = product.CalculatedCustomerCode.ToString();
@@ -349,9 +349,9 @@ namespace DeviceManager.WPF
                     // catch ends the method.
                     waitAnimationColor.AnimationFill = new SolidColorBrush(Color.FromRgb(
 
-                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[0]),
-                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[1]),
-                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[2])
+                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).Split(',')[0]),
+                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).Split(',')[1]),
+                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).Split(',')[2])
                         ));
 
                     ApplicationDataViewModel.BluetoothDevice = Convert.ToBoolean(ConfigurationMethods.RetrieveSettings("BluetoothDevice", TypeCode.String).ToString());
@@ -365,9 +365,9 @@ namespace DeviceManager.WPF
 
                         waitAnimationColor.AnimationFill = new SolidColorBrush(Color.FromRgb(
 
-                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[0]),
-                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[1]),
-                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[2])
+                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).Split(',')[0]),
+                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).Split(',')[1]),
+                        Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).Split(',')[2])
                         ));
                         break;
                     case "BluetoothDevice":
@@ -598,7 +598,7 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
                 MessageBox.Show(Application.Current.MainWindow, "An error occured starting up the application. Please contact your service provider. Error: " +
-                    ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         #endregion
@@ -687,7 +687,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                TuningFactory.LogError("An error occured starting up the application Method. Please contact your service provider. Error: " + ex.Message.ToString() +
+                TuningFactory.LogError("An error occured starting up the application Method. Please contact your service provider. Error: " + ex.Message +
                 ". Inner: " + (ex.InnerException != null ? ex.InnerException.ToString() : "") + ". Total: " + ex.ToString());
             }
         }
@@ -696,14 +696,11 @@ namespace DeviceManager.WPF
         {
             try
             {
-                FileInfo fi = new FileInfo(Assembly.GetEntryAssembly().Location);
-                DateTime dt = fi.LastWriteTime;
-
                 // With ReleaseVersion "1.1", ChangeSetNo 6 and an empty DevelopmentNo, the title
                 // shows "V1.1.6" followed by the release date, with " Beta " between them when
                 // IsBeta is set.
-                if (IsBeta) this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString() + " Beta " + ReleaseDate;
-                else this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString() + " " + ReleaseDate;
+                if (IsBeta) this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo + " Beta " + ReleaseDate;
+                else this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo + " " + ReleaseDate;
             }
             catch (Exception ex)
             {
@@ -779,7 +776,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                TuningFactory.LogError("An error occured setting the application language. Default language will be used. Error: " + ex.Message.ToString() + ". Inner: " + (ex.InnerException != null ? ex.InnerException.ToString() : "")
+                TuningFactory.LogError("An error occured setting the application language. Default language will be used. Error: " + ex.Message + ". Inner: " + (ex.InnerException != null ? ex.InnerException.ToString() : "")
                     + ". Total: " + ex.ToString());
                 ResourceDictionary langRd = new ResourceDictionary();
                 langRd.Source = new Uri("..\\content\\Languages\\ApplicationLanguage.English.xaml", UriKind.Relative);
@@ -811,7 +808,7 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
 
-                TuningFactory.LogError("An error occured setting the settings window language. Default language will be used. Error: " + ex.Message.ToString() + ". Inner: " + (ex.InnerException != null ? ex.InnerException.ToString() : "")
+                TuningFactory.LogError("An error occured setting the settings window language. Default language will be used. Error: " + ex.Message + ". Inner: " + (ex.InnerException != null ? ex.InnerException.ToString() : "")
                     + ". Total: " + ex.ToString());
                 ResourceDictionary langRd = new ResourceDictionary();
                 langRd.Source = new Uri("..\\Content\\Languages\\ApplicationLanguage.English.xaml", UriKind.Relative);

@@ -47,7 +47,7 @@ namespace DeviceManager.WPF
                     sendData.memberID = this.SessionMember.MemberID;
                     // The change set and development numbers are joined with no separator.
                     // ReleaseVersion "2", ChangeSetNo 15 and DevelopmentNo 3 give "V2.153".
-                    sendData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                    sendData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo;
 
                     string serializedExpandoObject = JsonConvert.SerializeObject(sendData);                    
 
@@ -150,7 +150,7 @@ namespace DeviceManager.WPF
                     dynamic sendData = new ExpandoObject();
                     sendData.deviceID = this.ConnectedDeviceDetails.DeviceID;
                     sendData.memberID = this.SessionMember.MemberID;
-                    sendData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                    sendData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo;
 
                     string serializedExpandoObject = JsonConvert.SerializeObject(sendData);
 
@@ -337,7 +337,7 @@ namespace DeviceManager.WPF
                 // This must come after CopyTo, which would otherwise overwrite it. It replaces the
                 // file byte that was at index 2046. The length check above guarantees that index
                 // 2047 exists.
-                newArray[2047] = Convert.ToByte(60);
+                newArray[2047] = 60;
 
                 if (newArray != null)
                 {
@@ -590,7 +590,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                this.Dispatcher.Invoke(new Action(() => System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact your service provider. Error: " + ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Hand)));
+                this.Dispatcher.Invoke(new Action(() => System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact your service provider. Error: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand)));
                 return false;
             }
         }

@@ -28,19 +28,11 @@ using System.Windows.Controls;
 
 namespace DeviceManager.WPF
 {
-    #region Usings
-
-    #endregion
-
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
     public partial class MainWindow : Window
     {
-
-        #region Properties
-
-        #endregion
 
         #region Methods
 
@@ -49,7 +41,6 @@ namespace DeviceManager.WPF
             try
             {
                 var rootDirURL = "http://portal.updates.example/Portal/brand/";
-                string currentDirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
                 List<String> brandList = SharedDeviceMethods.ListDirectoryFolders(rootDirURL, true);
                 if (brandList != null && brandList.Count > 0)
                 {
@@ -63,7 +54,7 @@ namespace DeviceManager.WPF
                             if (downloadMatch != null && downloadMatch.Trim() != "")
                             {
                                 var compareMatch = downloadMatch.Replace(".zip", "").Replace(ApplicationBranding.TunerName + " Device Manager V", "").Replace(ReleaseVersion, "").Replace(".", "");
-                                if (downloadMatch != null && downloadMatch.Trim() != "" && Convert.ToInt32(compareMatch) > Convert.ToInt32(ChangeSetNo))
+                                if (downloadMatch != null && downloadMatch.Trim() != "" && Convert.ToInt32(compareMatch) > ChangeSetNo)
                                 {
                                     Dispatcher.Invoke(new Action(() =>
                                     {
@@ -72,22 +63,19 @@ namespace DeviceManager.WPF
                                             var url = rootDirURL + ApplicationBranding.TunerName + "/" + downloadMatch;
                                             SolidColorBrush br = new SolidColorBrush();
                                             br.Color = Colors.Green;
-                                            var dialog = new TuningLibrary.BL.SharedControls.Download.DownloadDialog(url, downloadMatch, (string)null, downloadMatch, br);
+                                            var dialog = new TuningLibrary.BL.SharedControls.Download.DownloadDialog(url, downloadMatch, null, downloadMatch, br);
                                             if (dialog.ShowDialog() == true)
                                             {
-                                                currentDirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
-                                                var currentDirExe = Directory.GetFiles(currentDirectory, "*.exe").ToList().LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));
-
                                                 string currentConfigFile = AppDomain.CurrentDomain.BaseDirectory + "\\" + AppDomain.CurrentDomain.FriendlyName + ".config";
                                                 // The <AppName>.exe.config name
-                                                string newConfigFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch.ToString() + ".exe.config";
+                                                string newConfigFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch + ".exe.config";
                                                 if (File.Exists(newConfigFilePath))
                                                 {
                                                     File.Delete(newConfigFilePath);
                                                 }
                                                 File.Copy(currentConfigFile, newConfigFilePath);
 
-                                                MessageBox.Show(Application.Current.MainWindow, "Thank you for downloading the latest version. Your configuration has been saved to the latest version." + Environment.NewLine + Environment.NewLine + " Please open the latest version at: " + AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch.ToString() + ".exe)." + Environment.NewLine + Environment.NewLine + "Take Note: If you are using shortcuts, they will have to be recreated from the latest executable!" + Environment.NewLine + Environment.NewLine + "This version will now close.", "Completed", MessageBoxButton.OK, MessageBoxImage.Information);
+                                                MessageBox.Show(Application.Current.MainWindow, "Thank you for downloading the latest version. Your configuration has been saved to the latest version." + Environment.NewLine + Environment.NewLine + " Please open the latest version at: " + AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch + ".exe)." + Environment.NewLine + Environment.NewLine + "Take Note: If you are using shortcuts, they will have to be recreated from the latest executable!" + Environment.NewLine + Environment.NewLine + "This version will now close.", "Completed", MessageBoxButton.OK, MessageBoxImage.Information);
 
                                                 System.Environment.Exit(1);
                                             }
@@ -201,7 +189,7 @@ namespace DeviceManager.WPF
                                 }
                             }
                         }
-                        else if (LastOpenedFirmware != null && LastOpenedFirmware.ToString().Trim() != "" && key == Key.F9)
+                        else if (LastOpenedFirmware != null && LastOpenedFirmware.Trim() != "" && key == Key.F9)
                         {
                             if (File.Exists(LastOpenedFirmware))
                             {

@@ -125,7 +125,7 @@ namespace DeviceManager.WPF
                   }), DispatcherPriority.ApplicationIdle, null);
                   
                   ConnectionFactory conf = null;
-                  if (comportName.ToString().ToUpper().Contains("COM"))
+                  if (comportName.ToUpper().Contains("COM"))
                   {
                     conf = new ConnectionFactory(comportName);
                     if (conf.SerialPort == null || !conf.SerialPort.IsOpen)
@@ -664,8 +664,6 @@ namespace DeviceManager.WPF
 
         if (response != null && response.Length > 0)
         {
-          var HardwareReleaseTypeList = TuningFactory.ListHardwareReleaseTypes(ApplicationBranding.CustomerCode);
-
           if (isMapOpenedOffline)
           {
             isMapOpenedOffline = false;
@@ -894,9 +892,7 @@ namespace DeviceManager.WPF
                 if (ProductInfo != null)
                 {
 
-                  var productInfo1 = SharedDeviceMethods.ReadProductInfoDataFromByteArray(SharedDeviceMethods.ReadProductInfoData(connectionFactory));
-
-                  ProductInfo = productInfo1;
+                  ProductInfo = SharedDeviceMethods.ReadProductInfoDataFromByteArray(SharedDeviceMethods.ReadProductInfoData(connectionFactory));
                   this.ProcessProductDetails(ProductInfo);
                 }
 
