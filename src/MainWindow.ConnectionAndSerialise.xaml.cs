@@ -32,6 +32,7 @@ using MessageBox = System.Windows.MessageBox;
 using CommandType = TuningLibrary.BL.Enum.Shared.CommandType;
 using TuningLibrary.BL.Entities;
 using TuningLibrary.BL.Entities.Command;
+using TuningLibrary.BL.Enum.Shared;
 using System.Data;
 using System.Dynamic;
 using System.ComponentModel.DataAnnotations;
@@ -660,7 +661,7 @@ namespace DeviceManager.WPF
             {
                 // Group data is fetched only for members with type 5. For anyone else the row
                 // height, label and button are left as they are.
-                if (SessionMember != null && SessionMember.MemberTypeID == 5)
+                if (SessionMember != null && SessionMember.MemberTypeID == (int)MemberType.VehicleTunerAdmin)
                 {
                     // The info row is shown before the request, so it stays visible even when the
                     // request fails. In that case the catch clears the data but leaves the label's

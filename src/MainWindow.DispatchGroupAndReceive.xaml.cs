@@ -52,7 +52,7 @@ namespace DeviceManager.WPF
                 && SessionManGroupData.DeviceSerialNumbers != null
                 && SessionManGroupData.DeviceSerialNumbers.Count > 0
                 && SessionMember != null
-                && SessionMember.MemberTypeID == 5)
+                && SessionMember.MemberTypeID == (int)MemberType.VehicleTunerAdmin)
             {
                 string caption = "Confrimation";
                 // The device count shown here comes from the same list that is printed and sent,

@@ -13,6 +13,7 @@ using TuningLibrary.BL.Entities.Portal;
 using TuningLibrary.BL.Factories.ConnectionFactory;
 using TuningLibrary.BL.Factories.Tuning;
 using TuningLibrary.BL.Methods;
+using TuningLibrary.BL.Enum.Shared;
 namespace DeviceManager.WPF {
     public partial class MainWindow : Window {
         #region Control Events
@@ -215,7 +216,7 @@ namespace DeviceManager.WPF {
                         this.loginButton.Visibility = Visibility.Collapsed;
                         // Only member type 5 gets the dispatch group row and the batch number
                         // button. Company and device do not affect this.
-                        if(SessionMember.MemberTypeID == 5) {
+                        if(SessionMember.MemberTypeID == (int)MemberType.VehicleTunerAdmin) {
                             ListManufacturerDispatchGroupData();
                             this.dispatchGroupInfoRow.Height = new GridLength(22);
                             this.setBatchNoButton.Visibility = Visibility.Visible;
@@ -242,7 +243,7 @@ namespace DeviceManager.WPF {
                                 }
                                 if(SessionMember != null) {
                                     if(SessionMember.CompanyID == 1) {
-                                        if(SessionMember.MemberTypeID == 5) {
+                                        if(SessionMember.MemberTypeID == (int)MemberType.VehicleTunerAdmin) {
                                             // Dispatch is offered only for status 1 while the
                                             // batch number is still "0".
                                             if(ConnectedDeviceDetails.DeviceStatusTypeID == 1 && ConnectedDeviceDetails.BatchNo == "0") {
@@ -510,7 +511,7 @@ namespace DeviceManager.WPF {
                     // A connected device missing from the portal is added automatically only for
                     // member type 5 of company 1. PerformAddDevice runs before SetScreenAccess
                     // below.
-                    if (DeviceConnectionLive && ProductInfo != null && ConnectedDeviceDetails == null && SessionMember.MemberTypeID == 5 && SessionMember.CompanyID == 1) {
+                    if (DeviceConnectionLive && ProductInfo != null && ConnectedDeviceDetails == null && SessionMember.MemberTypeID == (int)MemberType.VehicleTunerAdmin && SessionMember.CompanyID == 1) {
                         PerformAddDevice();
                     }
 
